@@ -62,13 +62,13 @@ public sealed class CraftFromStoragePlugin : BaseUnityPlugin
             // Log must already be assigned, since the warning and error callbacks read it whenever
             // RecipeStorage invokes them.
             recipeStorage = RecipeStorage.Register(
-                onlyForwarderPlugin: false,
+                food: false,
                 startCoroutine: coroutine => StartCoroutine(coroutine),
                 stopCoroutines: StopAllCoroutines,
-                onExternalInventoriesDisabled: message => Log.LogWarning(message),
-                onError: message => Log.LogError(message),
-                playerExists: () => true,
-                storageRadiusProvider: () => StorageRadius);
+                warning: message => Log.LogWarning(message),
+                error: message => Log.LogError(message),
+                enabled: () => true,
+                radius: () => StorageRadius);
         }
         catch (Exception exception)
         {

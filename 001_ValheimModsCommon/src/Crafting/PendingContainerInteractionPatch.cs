@@ -1,7 +1,8 @@
 /*
  * Guards opening a container. If StorageCrafting reports the container busy, the player sees the
  * in-use message and the game's interaction is skipped but reported as handled. Otherwise
- * StorageCrafting is told about the manual open and the game proceeds normally.
+ * StorageCrafting is told about the manual open and the game proceeds normally. While a storage
+ * craft is pending, the craft button is refused with the same in-use message.
  */
 using HarmonyLib;
 
@@ -25,6 +26,22 @@ namespace ValheimMods.Common.Crafting
 
             character.Message(MessageHud.MessageType.Center, "$msg_inuse", 0, null, false);
             __result = true;
+            return false;
+        }
+    }
+
+    [HarmonyPatch(typeof(InventoryGui), nameof(InventoryGui.OnCraftPressed))]
+    internal static class PendingCraftPatch
+    {
+        [HarmonyPrefix]
+        private static bool BeforePress()
+        {
+            if (!StorageCrafting.IsPending)
+            {
+                return true;
+            }
+
+            Player.m_localPlayer?.Message(MessageHud.MessageType.Center, "$msg_inuse", 0, null, false);
             return false;
         }
     }
