@@ -342,6 +342,8 @@ public sealed class InputPickerPreview
             else if (GUI.Button(new(left + (width - 200) / 2, top, 200, 34), new GUIContent("Close (Esc / B)",
                 "Close the preview. E behavior is unchanged.")))
                 Close();
+            // A button above may have closed the picker, which drops the snapshot.
+            if (_current == null) return;
             string help = GetHelpText(controlled, preferences, order, _current.Items, _selected);
             // A hovered control's tooltip replaces the computed help text.
             if (!string.IsNullOrWhiteSpace(GUI.tooltip)) help = GUI.tooltip;
