@@ -89,10 +89,6 @@ namespace ValheimMods.Common.Crafting
         {
             Cancel();
             IsExecuting = false;
-            _player = null;
-            _snapshot = null;
-            _plan = null;
-            _sources = null;
         }
 
         internal static void Forget(Container container)
