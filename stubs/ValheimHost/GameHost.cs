@@ -85,9 +85,10 @@ namespace ValheimHost
             Console.WriteLine("> " + text);
             string[] a = text.Split(' ', StringSplitOptions.RemoveEmptyEntries);
             try { Run(a); }
-            catch (Exception e) when (e is FormatException or KeyNotFoundException or IndexOutOfRangeException or InvalidOperationException or ArgumentException)
+            catch (Exception e)
             {
-                Console.WriteLine($"error: {e.Message}");
+                // As the game logs an exception in a frame and goes on, so does the host.
+                Console.WriteLine($"error: {e.GetType().Name}: {e.Message}");
             }
         }
 
@@ -253,10 +254,12 @@ namespace ValheimHost
             foreach (GameObject row in rows.Where(r => r.activeSelf))
             {
                 Transform amount = row.transform.Find("res_amount")!;
-                string labels = string.Join(" ", Enumerable.Range(0, row.transform.childCount).Select(row.transform.GetChild)
-                    .Where(t => t.name != "res_name" && t.name != "res_amount").Select(t => $"[{t.GetComponent<TMP_Text>().text}]"));
-                bool raised = ((RectTransform)amount).anchoredPosition.y > -20;
-                Console.WriteLine($"  {row.transform.Find("res_name")!.GetComponent<TMP_Text>().text} {amount.GetComponent<TMP_Text>().text} {labels}{(raised ? " (amount raised)" : "")}");
+                IEnumerable<string> labels = Enumerable.Range(0, row.transform.childCount).Select(row.transform.GetChild)
+                    .Where(t => t.name != "res_name" && t.name != "res_amount").Select(t => $"[{t.GetComponent<TMP_Text>().text}]");
+                string raised = ((RectTransform)amount).anchoredPosition.y > -20 ? "(amount raised)" : "";
+                string shortOf = amount.GetComponent<TMP_Text>().color.Equals(Color.red) ? "(short)" : "";
+                Console.WriteLine("  " + string.Join(" ", new[] { row.transform.Find("res_name")!.GetComponent<TMP_Text>().text, amount.GetComponent<TMP_Text>().text }
+                    .Concat(labels).Append(raised).Append(shortOf).Where(part => part.Length > 0)));
             }
         }
 
