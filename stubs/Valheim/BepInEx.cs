@@ -181,15 +181,12 @@ namespace BepInEx.Configuration
         internal ConfigFile File = null!;
         internal string Section = "", Key = "";
         public ConfigDescription? Description { get; internal set; }
-        public abstract Type SettingType { get; }
         public abstract object BoxedValue { get; set; }
     }
 
     public sealed class ConfigEntry<T> : ConfigEntryBase
     {
         private T _value = default!;
-
-        public override Type SettingType => typeof(T);
 
         /// <summary>Setting a value clamps it to the acceptable range and saves the file.</summary>
         public T Value

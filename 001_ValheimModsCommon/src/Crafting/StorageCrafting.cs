@@ -17,7 +17,7 @@ namespace ValheimMods.Common.Crafting
         private static IngredientPlan _plan;
         private static List<Container> _sources;
 
-        internal static bool IsPending { get; private set; }
+        internal static bool IsPending => _plan != null;
         internal static bool IsExecuting { get; private set; }
 
         internal static IEnumerator Craft(InventoryGui gui, Player player)
@@ -49,12 +49,11 @@ namespace ValheimMods.Common.Crafting
             _snapshot = snapshot;
             _plan = plan;
             _sources = sources;
-            IsPending = true;
 
             yield return null;
 
             // Cancel or Forget has dropped the craft, or a newer one has replaced it.
-            if (!IsPending || _plan != plan)
+            if (_plan != plan)
             {
                 yield break;
             }
@@ -130,7 +129,6 @@ namespace ValheimMods.Common.Crafting
                     source.m_inUse = false;
                 }
             }
-            IsPending = false;
             _player = null;
             _snapshot = null;
             _plan = null;
