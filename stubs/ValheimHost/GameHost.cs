@@ -52,7 +52,7 @@ namespace ValheimHost
             List<Assembly> assemblies = new();
             foreach (string path in Directory.GetFiles(AppContext.BaseDirectory, "*.dll"))
             {
-                try { assemblies.Add(Assembly.Load(AssemblyName.GetAssemblyName(path))); }
+                try { assemblies.Add(Assembly.LoadFrom(path)); }
                 catch (Exception) { }
             }
             Chainloader.Load(assemblies);
