@@ -124,7 +124,7 @@ namespace ValheimMods.Common.InputSelection
         public bool Stop()
         {
             // Returns true only for the call that actually stopped a running session.
-            bool wasRunning = !_stopped;
+            bool wasRunning = CanInsert;
             _stopped = true;
             return wasRunning;
         }
