@@ -44,7 +44,7 @@ public sealed class CraftFromStoragePlugin : BaseUnityPlugin
     /// Before Awake binds the setting this yields StorageRange.Clamp(20); the clamp runs on every
     /// read, not only at bind time.
     /// </summary>
-    internal static float StorageRadius => StorageRange.Clamp(StorageRadiusSetting?.Value ?? 20f);
+    internal static float StorageRadius => StorageRange.Clamp(StorageRadiusSetting?.Value ?? StorageRange.DefaultRadius);
 
     private void Awake()
     {
@@ -54,8 +54,8 @@ public sealed class CraftFromStoragePlugin : BaseUnityPlugin
         StorageRadiusSetting = Config.Bind(
             "Storage",
             "Storage radius",
-            20f,
-            new ConfigDescription(StorageRadiusDescription, new AcceptableValueRange<float>(1f, 100f)));
+            StorageRange.DefaultRadius,
+            new ConfigDescription(StorageRadiusDescription, new AcceptableValueRange<float>(StorageRange.MinimumRadius, StorageRange.MaximumRadius)));
 
         try
         {

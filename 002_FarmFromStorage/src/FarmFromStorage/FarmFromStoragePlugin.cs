@@ -34,17 +34,17 @@ public sealed class FarmFromStoragePlugin : BaseUnityPlugin
     /// StorageRange.Clamp before it is used.
     /// </summary>
     private float StorageRadius =>
-        StorageRange.Clamp(_storageRadius?.Value ?? 20f);
+        StorageRange.Clamp(_storageRadius?.Value ?? StorageRange.DefaultRadius);
 
     private void Awake()
     {
         _storageRadius = Config.Bind(
             "Storage",
             "Storage radius",
-            20f,
+            StorageRange.DefaultRadius,
             new ConfigDescription(
                 StorageRadiusDescription,
-                new AcceptableValueRange<float>(1f, 100f)));
+                new AcceptableValueRange<float>(StorageRange.MinimumRadius, StorageRange.MaximumRadius)));
 
         _placementStorage = PlacementStorage.Register(
             "Cultivator",
