@@ -26,7 +26,7 @@ namespace ValheimMods.Common.Crafting
             using (CraftingContext context = CraftingContext.Enter(__instance, recipe))
             {
                 if (context == null ||
-                    inventory != ((Humanoid)__instance).GetInventory() ||
+                    inventory != __instance.GetInventory() ||
                     !recipe.m_requireOnlyOneIngredient)
                 {
                     return true;

@@ -276,18 +276,18 @@ public sealed class InputPickerPreview
                     if (GUI.Button(new(cell.x + 5, cell.y + 63, cell.width - 10, 21), new GUIContent(status,
                         excluded ? "This type is excluded from automatic choices only; you can still select it manually." :
                                    "This type is eligible for automatic choices. Click to exclude it from automatic selection.")))
-                        controls!.Save!(preferences!.ToggleExcluded(entry.Item.name));
+                        controls!.Save(preferences!.ToggleExcluded(entry.Item.name));
                     GUI.enabled = previousEnabled && hasOrder && priority > 1;
                     if (GUI.Button(new(cell.x + 5, cell.y + 88, 50, 24), new GUIContent("Up",
                         "Move this type earlier in the automatic input order.")))
-                        controls!.Save!(preferences!.MoveUp(entry.Item.name, names));
+                        controls!.Save(preferences!.MoveUp(entry.Item.name, names));
                     GUI.enabled = previousEnabled && hasOrder;
                     GUI.Label(new(cell.x + 57, cell.y + 88, 38, 24), new GUIContent($"#{priority}",
                         "This is the automatic input priority. Automatic choice selects an item type first; inventory is searched before storage within that type."), _detailStyle);
                     GUI.enabled = previousEnabled && hasOrder && priority > 0 && priority < order!.Count;
                     if (GUI.Button(new(cell.x + 97, cell.y + 88, 56, 24), new GUIContent("Down",
                         "Move this type later in the automatic input order.")))
-                        controls!.Save!(preferences!.MoveDown(entry.Item.name, names));
+                        controls!.Save(preferences!.MoveDown(entry.Item.name, names));
                     GUI.enabled = previousEnabled;
                 }
             }
