@@ -116,34 +116,34 @@ public sealed class InputPickerPreview
         // who opened the picker changed, died, is teleporting or is in a cutscene.
         if (_activeProvider?.Enabled() == false || Player.m_localPlayer == null ||
             _player != null && (_player != Player.m_localPlayer || _player.IsDead() || _player.IsTeleporting() || _player.InCutscene())) Close();
-            // Keys are handled only when the session accepts input for this frame. Escape, the
-            // provider's own key, B or the menu button close the picker. Otherwise Refresh runs
-            // first, and navigation and Enter run only if the picker is still open, because
-            // Refresh may close it.
-            if (_session.CanProcessInput(Time.frameCount))
+        // Keys are handled only when the session accepts input for this frame. Escape, the
+        // provider's own key, B or the menu button close the picker. Otherwise Refresh runs
+        // first, and navigation and Enter run only if the picker is still open, because
+        // Refresh may close it.
+        if (_session.CanProcessInput(Time.frameCount))
+        {
+            if (ZInput.GetKeyDown(KeyCode.Escape) || ZInput.GetKeyDown(_activeProvider!.Key()) || ZInput.GetButtonDown("JoyButtonB") || ZInput.GetButtonDown("JoyMenu")) Close();
+            else
             {
-                if (ZInput.GetKeyDown(KeyCode.Escape) || ZInput.GetKeyDown(_activeProvider!.Key()) || ZInput.GetButtonDown("JoyButtonB") || ZInput.GetButtonDown("JoyMenu")) Close();
-                else
+                Refresh();
+                if (_session.IsOpen)
                 {
-                    Refresh();
-                    if (_session.IsOpen)
-                    {
-                        Navigate();
-                        if (_activeProvider.Controls?.Enabled() == true &&
-                            (ZInput.GetKeyDown(KeyCode.Return) || ZInput.GetButtonDown("JoyUse"))) ApplySelection();
-                    }
+                    Navigate();
+                    if (_activeProvider.Controls?.Enabled() == true &&
+                        (ZInput.GetKeyDown(KeyCode.Return) || ZInput.GetButtonDown("JoyUse"))) ApplySelection();
                 }
             }
-            // Runs every frame, open or not, passing whether any use, attack, back or Escape
-            // control is still held; BlocksInput is read just after.
-            _session.UpdateRelease(Time.frameCount, ControlsHeld());
-            // The hint target is looked up again at most every 0.25 seconds, and only while
-            // nothing blocks input.
-            if (!_session.BlocksInput && _hintAllowed && Time.unscaledTime >= _nextHintRefresh)
-            {
-                _nextHintRefresh = Time.unscaledTime + .25f;
-                _hintProvider = _providers.FindHintTarget(Player.m_localPlayer!, out _hintSnapshot);
-            }
+        }
+        // Runs every frame, open or not, passing whether any use, attack, back or Escape
+        // control is still held; BlocksInput is read just after.
+        _session.UpdateRelease(Time.frameCount, ControlsHeld());
+        // The hint target is looked up again at most every 0.25 seconds, and only while
+        // nothing blocks input.
+        if (!_session.BlocksInput && _hintAllowed && Time.unscaledTime >= _nextHintRefresh)
+        {
+            _nextHintRefresh = Time.unscaledTime + .25f;
+            _hintProvider = _providers.FindHintTarget(Player.m_localPlayer!, out _hintSnapshot);
+        }
     }
 
     internal void Draw(InputPickerRegistration registration)
