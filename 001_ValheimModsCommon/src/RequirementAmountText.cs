@@ -251,10 +251,10 @@ internal static class RequirementAmountText
     {
         Transform? nameRoot = elementRoot == null ? null : elementRoot.Find("res_name");
         TMP_Text? name = nameRoot == null ? null : nameRoot.GetComponent<TMP_Text>();
-        if (name != null && _fittedNames.TryGetValue(name, out NameLayout? owned))
+        if (name != null && _fittedNames.TryGetValue(name, out NameLayout? layout))
         {
             _fittedNames.Remove(name);
-            owned.Restore(name);
+            layout.Restore(name);
         }
     }
 

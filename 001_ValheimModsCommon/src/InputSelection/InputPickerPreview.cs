@@ -252,12 +252,12 @@ public sealed class InputPickerPreview
                 var icon = entry.Item.m_itemData.GetIcon();
                 if (icon != null)
                 {
-                    var r = icon.textureRect;
-                    var c = icon.texture;
+                    var rect = icon.textureRect;
+                    var texture = icon.texture;
                     // Converts the sprite's pixel rect into 0–1 coordinates within its atlas
                     // texture.
-                    GUI.DrawTextureWithTexCoords(new(cell.x + 7, cell.y + 7, 28, 28), c,
-                        new(r.x / c.width, r.y / c.height, r.width / c.width, r.height / c.height));
+                    GUI.DrawTextureWithTexCoords(new(cell.x + 7, cell.y + 7, 28, 28), texture,
+                        new(rect.x / texture.width, rect.y / texture.height, rect.width / texture.width, rect.height / texture.height));
                 }
                 GUI.Label(new(cell.x + 39, cell.y + 5, 113, 32), Localize(entry.Item.m_itemData.m_shared.m_name), _itemStyle);
                 GUI.Label(new(cell.x + 4, cell.y + 37, cell.width - 8, 24), new GUIContent(

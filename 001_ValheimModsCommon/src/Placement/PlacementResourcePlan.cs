@@ -153,7 +153,7 @@ namespace ValheimMods.Common.Placement
         /// </summary>
         internal bool ValidateStorage(PlacementStorageContext.Scope context)
         {
-            Dictionary<Inventory, Dictionary<string, int>> available =
+            Dictionary<Inventory, Dictionary<string, int>> totals =
                 new Dictionary<Inventory, Dictionary<string, int>>();
             foreach (StoragePortion portion in _storagePortions)
             {
@@ -161,10 +161,10 @@ namespace ValheimMods.Common.Placement
                     return false;
 
                 Dictionary<string, int> wanted;
-                if (!available.TryGetValue(portion.Inventory, out wanted))
+                if (!totals.TryGetValue(portion.Inventory, out wanted))
                 {
                     wanted = new Dictionary<string, int>();
-                    available.Add(portion.Inventory, wanted);
+                    totals.Add(portion.Inventory, wanted);
                 }
                 int current;
                 wanted.TryGetValue(portion.Name, out current);

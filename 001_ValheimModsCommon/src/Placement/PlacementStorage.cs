@@ -114,10 +114,10 @@ namespace ValheimMods.Common.Placement
 
         public void Dispose()
         {
-            PlacementStorage owned;
+            PlacementStorage registered;
             // Only the instance stored under its prefab name unregisters; a second Dispose, or a
             // stale instance, returns without effect.
-            if (!_clients.TryGetValue(_toolPrefab, out owned) || !ReferenceEquals(owned, this)) return;
+            if (!_clients.TryGetValue(_toolPrefab, out registered) || !ReferenceEquals(registered, this)) return;
             // Releases the reservations held by this tool's active scope before its client is
             // removed.
             if (PlacementStorageContext.Current?.Client == this) PlacementStorageContext.Reset();
